@@ -82,8 +82,9 @@ public sealed class Controller
 
             if(en.Contains("nosleep")){StartNoSleep();result.Add("nosleep");}
             if(dis.Contains("nosleep")){StopNoSleep();result.Remove("nosleep");}
-            if(en.Contains("hogs")){var n=Engine.CloseHogs();
+            if(en.Contains("hogs")){var n=Engine.CloseHogs();result.Add("hogs");
                 notes.Add(n==0?"No distracting apps are running.":$"Apps closed: {n}.");}
+            if(dis.Contains("hogs"))result.Remove("hogs");
             en.ExceptWith(Catalog.Direct);dis.ExceptWith(Catalog.Direct);
 
             if(en.Count>0||dis.Count>0){
