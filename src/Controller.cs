@@ -108,8 +108,8 @@ public sealed class Controller
     /// ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED. This state belongs to the calling
     /// thread, and ES_CONTINUOUS alone clears it.
     /// </summary>
-    private void StartNoSleep()=>Native.SetThreadExecutionState(0x80000003u);
-    private void StopNoSleep()=>Native.SetThreadExecutionState(0x80000000u);
+    private void StartNoSleep()=>Native.SetThreadExecutionState(Native.ES_CONTINUOUS|Native.ES_SYSTEM_REQUIRED|Native.ES_DISPLAY_REQUIRED);
+    private void StopNoSleep()=>Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
 
     // Profiles
     public async Task ApplyProfileAsync(string name)
