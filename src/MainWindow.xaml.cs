@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         var c = (ToggleButton)sender;
         // Tag holds the tweak Id bound in the row template, and IsChecked already holds the state
         // the click produced.
-        await C.SetAsync((string)((FrameworkElement)c).Tag, c.IsChecked == true);
+        await C.SetAsync((string)c.Tag, c.IsChecked == true);
     }
 
     private async void Master_Click(object sender, RoutedEventArgs e)
@@ -92,9 +92,7 @@ public partial class MainWindow : Window
         foreach (var it in items)
         {
             var mi = new MenuItem { Header = it.Title };
-            // Copied into a local so each menu item's handler keeps its own action.
-            var (_, click) = it;
-            mi.Click += (_, _) => click();
+            mi.Click += (_, _) => it.Click();
             menu.Items.Add(mi);
         }
         menu.IsOpen = true;
@@ -112,7 +110,7 @@ public partial class MainWindow : Window
         var items = new List<(string, Action)> { ("Save current settings as…", () => SaveProfile()) };
         // One delete entry per profile, listed after the save entry.
         items.AddRange(C.ProfileNames.Select(n =>
-            ((string, Action))($"Delete \"{n}\"", (Action)(() => ConfirmDelete(n)))));
+            ($"Delete \"{n}\"", (Action)(() => ConfirmDelete(n)))));
         ShowMenu(ManageButton, items);
     }
 
