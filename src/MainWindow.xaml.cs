@@ -136,7 +136,7 @@ public partial class MainWindow : Window
 
     private void Launch_Click(object sender, RoutedEventArgs e)
     {
-        // The known path is tried first; the file picker appears only when that launch fails.
+        // The known path is tried first; the file picker appears only when no executable is found.
         if (C.TryLaunchHost()) return;
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
